@@ -32,7 +32,7 @@ internal static TableLayoutPanel Layout(Form form,string title,string subtitle){
 internal static void FitHeader(TableLayoutPanel root,Control container,params Label[] labels){bool updating=false;
  // The updating flag stops the row-height change from starting another resize pass through the
  // Layout event.
- Action resize=delegate{if(updating||root.IsDisposed||!root.IsHandleCreated)return;updating=true;try{int required=0;foreach(var label in labels){if(label.Width<=label.Padding.Horizontal)continue;int text=label.GetPreferredSize(new Size(label.Width,0)).Height;int gap=(int)Math.Ceiling(label.DeviceDpi/96f*8);required=Math.Max(required,text+gap);}required+=container.Margin.Vertical;if(required>0&&Math.Abs(root.RowStyles[0].Height-required)>1f)root.RowStyles[0].Height=required;}finally{updating=false;}};
+ Action resize=delegate{if(updating||root.IsDisposed||!root.IsHandleCreated)return;updating=true;try{int required=0;foreach(var label in labels){if(label.Width<=label.Padding.Horizontal)continue;int text=label.GetPreferredSize(new Size(label.Width,0)).Height;int gap;using(var g=label.CreateGraphics())gap=(int)Math.Ceiling(g.DpiX/96f*8);required=Math.Max(required,text+gap);}required+=container.Margin.Vertical;if(required>0&&Math.Abs(root.RowStyles[0].Height-required)>1f)root.RowStyles[0].Height=required;}finally{updating=false;}};
  // The queued flag merges bursts of size, font and text events into one deferred resize.
  bool queued=false;Action schedule=delegate{if(queued||updating||root.IsDisposed||!root.IsHandleCreated)return;queued=true;root.BeginInvoke((Action)delegate{queued=false;resize();});};
  foreach(var label in labels){

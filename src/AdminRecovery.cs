@@ -72,18 +72,18 @@ namespace billiard
             if (done != count) throw new InvalidDataException("فایل ناقص است.");
             return data;
         }
-        static byte[] Random(int size)
+        internal static byte[] Random(int size)
         {
             byte[] b = new byte[size];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
             return b;
         }
-        static Aes AesFor(byte[] keys, byte[] iv)
+        internal static Aes AesFor(byte[] keys, byte[] iv)
         {
             Aes aes = Aes.Create(); byte[] key = new byte[32];
             Array.Copy(keys, key, 32); aes.Key = key; Array.Clear(key, 0, 32); aes.IV = iv; return aes;
         }
-        static byte[] Tag(string path, long length, byte[] keys)
+        internal static byte[] Tag(string path, long length, byte[] keys)
         {
             byte[] auth = new byte[32]; Array.Copy(keys, 32, auth, 0, 32);
             try

@@ -36,7 +36,8 @@ namespace billiard
                 }
             menu.Opening += (s, e) =>
             {
-                menu.MinimumSize = new Size((int)(270 * menu.DeviceDpi / 96.0), 0);
+                using (Graphics g = menu.CreateGraphics())
+                    menu.MinimumSize = new Size((int)(270 * g.DpiX / 96.0), 0);
             };
             menu.Disposed += (s, e) =>
             {

@@ -123,8 +123,9 @@ namespace billiard
 
   static string ReadSystemDiskSerial()
   {
-   // TrimEnd turns "C:\" into "C:", the form that Win32_LogicalDisk.DeviceID uses.
-   string systemDrive=Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)).TrimEnd('\\');
+   // TrimEnd turns "C:\" into "C:", the form that Win32_LogicalDisk.DeviceID uses. The added
+   // separator keeps the root when there is no Windows folder (Mono gives ""): it is then "/".
+   string systemDrive=Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)+Path.DirectorySeparatorChar).TrimEnd('\\');
    using(var association=new System.Management.ManagementObjectSearcher("ASSOCIATORS OF {Win32_LogicalDisk.DeviceID='"+systemDrive+"'} WHERE AssocClass=Win32_LogicalDiskToPartition"))
    using(var partitions=association.Get())
     foreach(System.Management.ManagementObject partition in partitions)

@@ -450,6 +450,10 @@ ORDER BY id", con);
 
         void mnuInfo_Click(object sender, EventArgs e)
         {
+            // The details are the values of the part's visible columns, as the grid shows them.
+            if (dgvParts.CurrentRow == null) return;
+            MessageBox.Show(this, string.Join("\n", dgvParts.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible)
+                .Select(c => c.HeaderText + ": " + dgvParts.CurrentRow.Cells[c.Index].FormattedValue)), "اطلاعات پارت");
         }
         void mnuDiscount_Click(
             object sender,

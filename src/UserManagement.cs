@@ -44,7 +44,7 @@ namespace billiard {
             if(string.IsNullOrWhiteSpace(password)||password.Length<8)throw new InvalidOperationException("رمز مدیر باید حداقل ۸ نویسه باشد.");
             using(var db=new SQLiteConnection(connection)){db.Open();using(var tx=db.BeginTransaction()){using(var c=new SQLiteCommand("SELECT count(*) FROM users",db,tx))if(Convert.ToInt32(c.ExecuteScalar())!=0)throw new InvalidOperationException("حساب اولیه قبلاً ایجاد شده است.");using(var cmd=new SQLiteCommand("INSERT INTO users(username,password_hash,full_name,access_level,is_active) VALUES('admin',@password,'مدیر','Admin',1)",db,tx)){cmd.Parameters.AddWithValue("@password",Hash(password));cmd.ExecuteNonQuery();}tx.Commit();}}
         }
-        private static string Hash(string password) {
+        internal static string Hash(string password) {
             using (var sha=SHA256.Create()) return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(password)).Select(b=>b.ToString("x2")));
         }
     }

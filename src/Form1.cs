@@ -1,0 +1,116 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+namespace billiard
+{
+    /// <summary>
+    /// The main window: the board of tables, each a card with its own menu, and the program menu.
+    /// frmCloseGame finds it by name through Application.OpenForms["Form1"].
+    /// </summary>
+    public class Form1 : Form
+    {
+        readonly string connection = "Data Source=billiard.db;Version=3;";
+        readonly FlowLayoutPanel board = new FlowLayoutPanel { Name = "board", Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(12), BackgroundImageLayout = ImageLayout.Zoom };
+
+        public Form1()
+        {
+            Name = "Form1";
+            AccountUi.Form(this, Branding.Name);
+            WindowState = FormWindowState.Maximized;
+            var menu = new MenuStrip { RightToLeft = RightToLeft.Yes, BackColor = AccountUi.Navy, ForeColor = Color.White };
+            var day = TopMenu(menu, "روز کاری");
+            Item(day, "صندوق و روزهای کاری", () => Show(new frmDailyCash()));
+            Item(day, "واریز و برداشت صندوق", () => Show(new CashMovementForm(connection)));
+            var sales = TopMenu(menu, "بوفه و مشتریان");
+            Item(sales, "مشتریان و حساب‌ها", () => Show(new frmCustomers()));
+            var reports = TopMenu(menu, "گزارش‌ها");
+            Item(reports, "گزارش نقدی و نسیه", () => Show(new frmPaymentReport(connection)));
+            Item(reports, "گزارش فروش بوفه", () => Show(new frmCafeReport()));
+            Item(reports, "نمودار عملکرد میزها", () => Show(new TablePerformance(connection)));
+            var tools = TopMenu(menu, "مدیریت");
+            Item(tools, "افزودن میز", () => Show(new addmiz { parentForm = this }));
+            Item(tools, "تنظیمات", () => Show(new frmSettings { parentForm = this }));
+            Item(tools, "پشتیبان‌گیری و بازیابی", () => { if (AppSecurity.CheckAdmin()) Show(new DatabaseBackupForm(false)); });
+            Item(tools, "شروع دوره مالی جدید", () => Show(new NewPeriodForm(connection)));
+            var help = TopMenu(menu, "نرم‌افزار");
+            Item(help, "فعال‌سازی", () => Show(new ActivationForm()));
+            Item(help, "به‌روزرسانی", () => Show(new UpdateForm()));
+            Item(help, "درباره نرم‌افزار", () => Show(new AboutObledex()));
+            AccountUi.MenuFont(menu.Items, new Font("Tahoma", 10));
+            Controls.Add(board); Controls.Add(menu); MainMenuStrip = menu;
+            Load += (s, e) => { LoadTables(); LoadWallpaper(); };
+            board.SizeChanged += (s, e) => { Size size = CardSize(); foreach (Control card in board.Controls) card.Size = size; };
+        }
+
+        static ToolStripMenuItem TopMenu(MenuStrip menu, string text)
+        {
+            var item = new ToolStripMenuItem(text) { ForeColor = Color.White };
+            menu.Items.Add(item);
+            return item;
+        }
+
+        void Item(ToolStripMenuItem parent, string text, Action action)
+        {
+            parent.DropDownItems.Add(text, null, (s, e) => Run(action));
+        }
+
+        void Run(Action action)
+        {
+            try { action(); }
+            catch (Exception ex) { MessageBox.Show(this, ex.Message, Branding.Name, MessageBoxButtons.OK, MessageBoxIcon.Warning); }
+            LoadTables();
+        }
+
+        void Show(Form form) { using (form) form.ShowDialog(this); }
+
+        /// <summary>
+        /// One card a table in layout_slot order, with its picture, name, hourly rate and the game
+        /// running on it.
+        /// </summary>
+        public void LoadTables()
+        {
+            DataTable tables = CustomerAccounts.Query(connection, "SELECT t.id,t.table_name,t.table_type,t.price_per_hour,g.id AS game_id,g.start_time FROM tables_data t LEFT JOIN games g ON g.table_id=t.id AND g.status=1 ORDER BY t.layout_slot,t.id");
+            Size size = CardSize();
+            board.SuspendLayout();
+            foreach (Control old in board.Controls) old.Dispose();
+            board.Controls.Clear();
+            foreach (DataRow row in tables.Rows)
+            {
+                int table = Convert.ToInt32(row["id"]);
+                bool busy = row["game_id"] != DBNull.Value;
+                var card = new TableLayoutPanel { Size = size, Margin = new Padding(8), BackColor = busy ? AccountUi.Orange : Color.White, ColumnCount = 1, RowCount = 4, Tag = table };
+                card.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+                for (int i = 0; i < 3; i++) card.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+                card.Controls.Add(new TableArtwork(Convert.ToString(row["table_type"]), Convert.ToString(row["table_name"])) { Dock = DockStyle.Fill, BackColor = card.BackColor }, 0, 0);
+                card.Controls.Add(new Label { Text = Branding.TableName(Convert.ToString(row["table_name"])), AutoSize = true, Anchor = AnchorStyles.None, Font = new Font("Tahoma", 12, FontStyle.Bold), ForeColor = AccountUi.Navy }, 0, 1);
+                card.Controls.Add(new Label { Text = Money.Format(Convert.ToDecimal(row["price_per_hour"])) + " ریال در ساعت", AutoSize = true, Anchor = AnchorStyles.None }, 0, 2);
+                card.Controls.Add(new Label { Text = busy ? "در حال بازی از " + PersianDates.Display(row["start_time"]) : "آزاد", AutoSize = true, Anchor = AnchorStyles.None, ForeColor = busy ? Color.Firebrick : Color.SeaGreen }, 0, 3);
+                board.Controls.Add(card);
+            }
+            board.ResumeLayout();
+        }
+
+        Size CardSize()
+        {
+            using (Graphics g = CreateGraphics()) return TableCatalog.CardSize(board.ClientSize.Width, (int)g.DpiX);
+        }
+
+        /// <summary>
+        /// Wallpaper n above 0 is image/w{n}.jpg beside the program; the file is read into memory
+        /// so it stays free to replace.
+        /// </summary>
+        public void LoadWallpaper()
+        {
+            int n = AppSettings.GetInt("wallpaper", 0);
+            string file = Path.Combine(Application.StartupPath, "image", "w" + n + ".jpg");
+            Image old = board.BackgroundImage;
+            if (n > 0 && File.Exists(file))
+                using (var stream = new MemoryStream(File.ReadAllBytes(file))) using (var image = Image.FromStream(stream)) board.BackgroundImage = new Bitmap(image);
+            else board.BackgroundImage = null;
+            if (old != null) old.Dispose();
+        }
+    }
+}

@@ -1,0 +1,84 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace billiard.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void FirstAdminThenLoginChecksNameCaseAndPassword()
+        {
+            using (var db = new TestDatabase())
+            {
+                string level, name;
+                Assert.True(UserManagement.NeedsSetup(TestDatabase.Connection));
+                Assert.Throws<InvalidOperationException>(() => UserManagement.BootstrapAdmin(TestDatabase.Connection, "1234567"));
+                UserManagement.BootstrapAdmin(TestDatabase.Connection, "12345678");
+                Assert.False(frmLogin.TryLogin(TestDatabase.Connection, "admin", "wrong pass", out level, out name));
+                Assert.False(frmLogin.TryLogin(TestDatabase.Connection, "", "", out level, out name));
+                Assert.True(frmLogin.TryLogin(TestDatabase.Connection, "  ADMIN ", "12345678", out level, out name));
+                Assert.Equal(new[] { "Admin", "admin" }, new[] { level, name });
+            }
+        }
+
+        [Fact]
+        public void AddedUserLogsInWithItsRoleUntilDeactivated()
+        {
+            using (var db = new TestDatabase())
+            {
+                string level, name;
+                UserManagement.Add(TestDatabase.Connection, "reza", "cashier-1", "Reza", "K", "Operator");
+                Assert.True(frmLogin.TryLogin(TestDatabase.Connection, "Reza", "cashier-1", out level, out name));
+                Assert.Equal("Operator", level);
+                db.Scalar("UPDATE users SET is_active=0 WHERE username=@a", "reza");
+                Assert.False(frmLogin.TryLogin(TestDatabase.Connection, "reza", "cashier-1", out level, out name));
+            }
+        }
+
+        [Fact]
+        public void AddedCustomerIsListedAndATakenOrEmptyCodeIsRefused()
+        {
+            using (var db = new TestDatabase())
+            {
+                frmAddCustomer.Save(TestDatabase.Connection, " 101 ", "Ali", "Rahimi", "0912", "7", 10);
+                Assert.Throws<InvalidOperationException>(() => frmAddCustomer.Save(TestDatabase.Connection, "101", "Other", "", "", "", 0));
+                Assert.Throws<InvalidOperationException>(() => frmAddCustomer.Save(TestDatabase.Connection, " ", "Other", "", "", "", 0));
+                var listed = CustomerAccounts.Query(TestDatabase.Connection, "SELECT c.code,c.discount,b.balance FROM customers c JOIN customer_account_balances b ON b.code=c.code");
+                Assert.Equal(new object[] { "101", 10L, 0L }, listed.Rows.Cast<DataRow>().Single().ItemArray);
+            }
+        }
+
+        [Fact]
+        public void BoardShowsATableCardEachInLayoutOrderWithTheWallpaperBehind()
+        {
+            using (var db = new TestDatabase())
+            {
+                TableCatalog.CreateMany(TestDatabase.Connection, "Snooker", "اسنوکر", 150000, 0, "snooker", true, 1, 2);
+                TableCatalog.Create(TestDatabase.Connection, "PS", "پلی‌استیشن", 90000, 0, "ps5");
+                TableCatalog.Swap(TestDatabase.Connection, 1, 3);
+                string images = Path.Combine(Application.StartupPath, "image");
+                Directory.CreateDirectory(images);
+                using (var picture = new Bitmap(4, 4)) picture.Save(Path.Combine(images, "w2.jpg"), ImageFormat.Jpeg);
+                AppSettings.SetValue("wallpaper", "2");
+                using (var form = new Form1())
+                {
+                    form.LoadTables(); form.LoadWallpaper();
+                    var board = (FlowLayoutPanel)form.Controls.Find("board", true).Single();
+                    Assert.Equal(new object[] { 3, 2, 1 }, board.Controls.Cast<Control>().Select(c => c.Tag).ToArray());
+                    Assert.Contains("اسنوکر 2", board.Controls[1].Controls.Cast<Control>().Select(c => c.Text));
+                    Assert.IsType<TableArtwork>(board.Controls[0].Controls[0]);
+                    Assert.NotNull(board.BackgroundImage);
+                    AppSettings.SetValue("wallpaper", "0");
+                    form.LoadWallpaper();
+                    Assert.Null(board.BackgroundImage);
+                }
+            }
+        }
+    }
+}
