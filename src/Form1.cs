@@ -22,6 +22,8 @@ namespace billiard
             WindowState = FormWindowState.Maximized;
             var menu = new MenuStrip { RightToLeft = RightToLeft.Yes, BackColor = AccountUi.Navy, ForeColor = Color.White };
             var day = TopMenu(menu, "روز کاری");
+            Item(day, "شروع روز کاری", () => { WorkDayManager.StartWorkDay(); MessageBox.Show(this, "روز کاری شروع شد."); });
+            Item(day, "پایان روز کاری", () => { if (MessageBox.Show(this, "روز کاری بسته شود؟", "پایان روز کاری", MessageBoxButtons.YesNo) == DialogResult.Yes) WorkDayManager.EndWorkDay(); });
             Item(day, "صندوق و روزهای کاری", () => Show(new frmDailyCash()));
             Item(day, "واریز و برداشت صندوق", () => Show(new CashMovementForm(connection)));
             var sales = TopMenu(menu, "بوفه و مشتریان");
@@ -88,6 +90,8 @@ namespace billiard
                 card.Controls.Add(new Label { Text = Branding.TableName(Convert.ToString(row["table_name"])), AutoSize = true, Anchor = AnchorStyles.None, Font = new Font("Tahoma", 12, FontStyle.Bold), ForeColor = AccountUi.Navy }, 0, 1);
                 card.Controls.Add(new Label { Text = Money.Format(Convert.ToDecimal(row["price_per_hour"])) + " ریال در ساعت", AutoSize = true, Anchor = AnchorStyles.None }, 0, 2);
                 card.Controls.Add(new Label { Text = busy ? "در حال بازی از " + PersianDates.Display(row["start_time"]) : "آزاد", AutoSize = true, Anchor = AnchorStyles.None, ForeColor = busy ? Color.Firebrick : Color.SeaGreen }, 0, 3);
+                card.ContextMenuStrip = CardMenu(table, Convert.ToString(row["table_type"]), busy ? Convert.ToInt32(row["game_id"]) : 0, tables);
+                foreach (Control child in card.Controls) child.ContextMenuStrip = card.ContextMenuStrip;
                 board.Controls.Add(card);
             }
             board.ResumeLayout();
@@ -96,6 +100,35 @@ namespace billiard
         Size CardSize()
         {
             using (Graphics g = CreateGraphics()) return TableCatalog.CardSize(board.ClientSize.Width, (int)g.DpiX);
+        }
+
+        ContextMenuStrip CardMenu(int table, string type, int game, DataTable tables)
+        {
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("شروع بازی", null, (s, e) => Run(() => GameManager.Start(table)));
+            menu.Items.Add("پارت جدید", null, (s, e) => Run(() => GameManager.NewPart(game)));
+            menu.Items.Add("پایان بازی", null, (s, e) => Run(() => EndGame(game, table)));
+            if (ConsoleBilling.IsConsole(type)) menu.Items.Add("خدمات کنسول", null, (s, e) => Run(() => Show(new ConsoleOptionsForm(connection, table))));
+            var swap = new ToolStripMenuItem("جابه‌جایی با میز دیگر");
+            foreach (DataRow other in tables.Rows)
+            {
+                int id = Convert.ToInt32(other["id"]);
+                if (id != table) swap.DropDownItems.Add(Branding.TableName(Convert.ToString(other["table_name"])), null, (s, e) => Run(() => TableCatalog.Swap(connection, table, id)));
+            }
+            menu.Items.Add(swap);
+            ContextMenus.Style(menu);
+            menu.Items[0].Enabled = game == 0;
+            menu.Items[1].Enabled = menu.Items[2].Enabled = game != 0;
+            swap.Enabled = swap.DropDownItems.Count > 0;
+            return menu;
+        }
+
+        void EndGame(int game, int table)
+        {
+            if (MessageBox.Show(this, "بازی این میز پایان یابد و صورتحساب باز شود؟", "پایان بازی", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+            GameManager.End(game);
+            using (var bill = new frmCloseGame(game, table))
+                if (bill.ShowDialog(this) == DialogResult.OK) RelayManager.TurnOffByTable(table);
         }
 
         /// <summary>

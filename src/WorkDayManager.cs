@@ -64,6 +64,44 @@ namespace billiard
             }
         }
 
+        /// <summary>
+        /// Opens a work day for today; refused while another one is open.
+        /// </summary>
+        public static int StartWorkDay()
+        {
+            Licensing.Demand();
+            using (SQLiteConnection conn = new SQLiteConnection(connString))
+            {
+                conn.Open();
+                using (SQLiteTransaction tr = conn.BeginTransaction())
+                {
+                    using (SQLiteCommand open = new SQLiteCommand("SELECT COUNT(*) FROM work_days WHERE status=1", conn, tr))
+                        if (Convert.ToInt32(open.ExecuteScalar()) > 0)
+                            throw new InvalidOperationException("یک روز کاری باز است؛ ابتدا آن را ببندید.");
+                    using (SQLiteCommand cmd = new SQLiteCommand("INSERT INTO work_days(work_date,status) VALUES(@date,1)", conn, tr))
+                    {
+                        cmd.Parameters.AddWithValue("@date", DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
+                        cmd.ExecuteNonQuery();
+                    }
+                    int id = (int)conn.LastInsertRowId;
+                    tr.Commit();
+                    return id;
+                }
+            }
+        }
+
+        public static void EndWorkDay()
+        {
+            Licensing.Demand();
+            using (SQLiteConnection conn = new SQLiteConnection(connString))
+            {
+                conn.Open();
+                using (SQLiteCommand cmd = new SQLiteCommand("UPDATE work_days SET status=0 WHERE status=1", conn))
+                    if (cmd.ExecuteNonQuery() == 0)
+                        throw new InvalidOperationException("روز کاری بازی وجود ندارد.");
+            }
+        }
+
 
     }
 }
