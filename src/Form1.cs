@@ -27,7 +27,9 @@ namespace billiard
             Item(day, "صندوق و روزهای کاری", () => Show(new frmDailyCash()));
             Item(day, "واریز و برداشت صندوق", () => Show(new CashMovementForm(connection)));
             var sales = TopMenu(menu, "بوفه و مشتریان");
+            Item(sales, "بوفه", () => Show(new CafeForm(connection)));
             Item(sales, "مشتریان و حساب‌ها", () => Show(new frmCustomers()));
+            Item(sales, "فاکتورهای بسته‌شده", () => Show(new ClosedBillsForm(connection)));
             var reports = TopMenu(menu, "گزارش‌ها");
             Item(reports, "گزارش نقدی و نسیه", () => Show(new frmPaymentReport(connection)));
             Item(reports, "گزارش فروش بوفه", () => Show(new frmCafeReport()));
