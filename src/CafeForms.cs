@@ -25,13 +25,13 @@ namespace billiard
             AccountUi.Form(this, "بوفه");
             var layout = AccountUi.Layout(this, "بوفه", "سفارش میز از موجودی کم می‌شود | فروش مستقیم با قیمت نمایش‌داده‌شده | مبالغ به ریال");
             layout.RowStyles[1].Height = 60; layout.RowStyles[2].Height = 60;
-            var name = new TextBox { Width = 170 }; var price = new TextBox { Width = 120 }; var stock = new NumericUpDown { Maximum = 1000000, Width = 90 };
+            var name = new TextBox { Width = 170 }; var price = new TextBox { Width = 120 }; var stock = new NumericUpDown { Maximum = 1000000, Width = 90, RightToLeft = RightToLeft.No };
             Money.Bind(price);
             var add = AccountUi.Button("کالای جدید", Color.SeaGreen); var update = AccountUi.Button("ذخیره کالای انتخابی");
             var edit = AccountUi.Toolbar();
             edit.Controls.AddRange(new Control[] { AccountUi.Caption("نام"), name, AccountUi.Caption("قیمت (ریال)"), price, AccountUi.Caption("موجودی"), stock, add, update });
             layout.Controls.Add(edit, 0, 1);
-            var quantity = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = 1, Width = 70 };
+            var quantity = new NumericUpDown { Minimum = 1, Maximum = 1000, Value = 1, Width = 70, RightToLeft = RightToLeft.No };
             var order = AccountUi.Button("افزودن به میز", Color.SeaGreen); var one = AccountUi.Button("برگشت یک عدد"); var line = AccountUi.Button("حذف ردیف", Color.Firebrick);
             var toCart = AccountUi.Button("افزودن به سبد"); var sell = AccountUi.Button("فروش مستقیم", Color.SeaGreen); var empty = AccountUi.Button("خالی کردن سبد");
             var sale = AccountUi.Toolbar();

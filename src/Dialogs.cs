@@ -85,7 +85,7 @@ namespace billiard
             var box = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
             box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35)); box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
             layout.Controls.Add(box, 0, 3);
-            var discount = new NumericUpDown { Minimum = 0, Maximum = 100 };
+            var discount = new NumericUpDown { Minimum = 0, Maximum = 100, RightToLeft = RightToLeft.No };
             Control[] fields = { new TextBox(), new TextBox(), new TextBox(), new TextBox(), new TextBox(), discount };
             string[] labels = { "کد مشتری", "نام", "نام خانوادگی", "تلفن", "کمد", "تخفیف (درصد)" };
             for (int i = 0; i < fields.Length; i++) { fields[i].Dock = DockStyle.Fill; fields[i].Margin = new Padding(8); box.Controls.Add(AccountUi.Caption(labels[i]), 0, i); box.Controls.Add(fields[i], 1, i); }

@@ -89,9 +89,9 @@ namespace billiard
                 card.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
                 for (int i = 0; i < 3; i++) card.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                 card.Controls.Add(new TableArtwork(Convert.ToString(row["table_type"]), Convert.ToString(row["table_name"])) { Dock = DockStyle.Fill, BackColor = card.BackColor }, 0, 0);
-                card.Controls.Add(new Label { Text = Branding.TableName(Convert.ToString(row["table_name"])), AutoSize = true, Anchor = AnchorStyles.None, Font = new Font("Tahoma", 12, FontStyle.Bold), ForeColor = AccountUi.Navy }, 0, 1);
-                card.Controls.Add(new Label { Text = Money.Format(Convert.ToDecimal(row["price_per_hour"])) + " ریال در ساعت", AutoSize = true, Anchor = AnchorStyles.None }, 0, 2);
-                card.Controls.Add(new Label { Text = busy ? "در حال بازی از " + PersianDates.Display(row["start_time"]) : "آزاد", AutoSize = true, Anchor = AnchorStyles.None, ForeColor = busy ? Color.Firebrick : Color.SeaGreen }, 0, 3);
+                card.Controls.Add(new Label { Text = Branding.TableName(Convert.ToString(row["table_name"])), Dock = DockStyle.Fill, Height = 28, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Tahoma", 12, FontStyle.Bold), ForeColor = AccountUi.Navy }, 0, 1);
+                card.Controls.Add(new Label { Text = Money.Format(Convert.ToDecimal(row["price_per_hour"])) + " ریال در ساعت", Dock = DockStyle.Fill, Height = 28, TextAlign = ContentAlignment.MiddleCenter }, 0, 2);
+                card.Controls.Add(new Label { Text = busy ? "در حال بازی از " + PersianDates.Display(row["start_time"]) : "آزاد", Dock = DockStyle.Fill, Height = 28, TextAlign = ContentAlignment.MiddleCenter, ForeColor = busy ? Color.Firebrick : Color.SeaGreen }, 0, 3);
                 card.ContextMenuStrip = CardMenu(table, Convert.ToString(row["table_type"]), busy ? Convert.ToInt32(row["game_id"]) : 0, tables);
                 foreach (Control child in card.Controls) child.ContextMenuStrip = card.ContextMenuStrip;
                 board.Controls.Add(card);
