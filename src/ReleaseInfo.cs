@@ -4,7 +4,7 @@ namespace billiard
  /// <summary>
  /// Member names are lowercase to match the keys of the release JSON record.
  /// </summary>
- sealed class ReleaseInfo
+ public sealed class ReleaseInfo
  {
   public string version{get;set;}
   public string architecture{get;set;}

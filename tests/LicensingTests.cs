@@ -58,26 +58,41 @@ namespace billiard.Tests
             Assert.Throws<FormatException>(() => TrialState.Parse("garbage", "CODE-1"));
         }
 
+        /// <summary>
+        /// Serves the release record and its file on the address the test config names, and
+        /// refuses activation, as the stand-in server does.
+        /// </summary>
+        static HttpListener Server(byte[] file, string record)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18765/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    string path = context.Request.Url.AbsolutePath;
+                    byte[] body = path == "/release.json" ? Encoding.UTF8.GetBytes(record) : path == "/billiard.exe" ? file : new byte[0];
+                    context.Response.StatusCode = context.Request.HttpMethod == "POST" ? 403 : 200;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            return listener;
+        }
+
         [Fact]
-        public void DownloadKeepsOnlyAFileWithTheRightSizeHashAndSignature()
+        public void UpdateIsOfferedButAFileWithoutTheRightSizeHashOrSignatureIsRefused()
         {
             byte[] file = Encoding.ASCII.GetBytes("new program");
             string hash = string.Concat(SHA256.Create().ComputeHash(file).Select(b => b.ToString("x2")));
-            int port = 20000 + new Random().Next(20000);
-            using (var listener = new HttpListener())
+            string url = "http://127.0.0.1:18765/billiard.exe";
+            using (Server(file, "{\"version\":\"9.0.0\",\"url\":\"" + url + "\",\"size\":" + file.Length + ",\"sha256\":\"" + hash + "\",\"signature\":\"\"}"))
             {
-                listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-                listener.Start();
-                Task.Run(() =>
-                {
-                    while (listener.IsListening)
-                    {
-                        try { var context = listener.GetContext(); context.Response.OutputStream.Write(file, 0, file.Length); context.Response.Close(); }
-                        catch (HttpListenerException) { return; }
-                        catch (ObjectDisposedException) { return; }
-                    }
-                });
-                string url = "http://127.0.0.1:" + port + "/billiard.exe";
+                var offered = OnlineServices.CheckUpdate().GetAwaiter().GetResult();
+                Assert.Equal(new object[] { "9.0.0", url, (long)file.Length, hash }, new object[] { offered.version, offered.url, offered.size, offered.sha256 });
                 foreach (var release in new[]
                 {
                     new ReleaseInfo { url = url, size = file.Length + 1, sha256 = hash, signature = "" },
@@ -89,6 +104,7 @@ namespace billiard.Tests
                     Assert.IsType<InvalidDataException>(error);
                 }
                 Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "billiard-update-*").SelectMany(Directory.GetFiles));
+                Assert.ThrowsAny<Exception>(() => OnlineServices.Activate("0123456789abcdef01234567", "CODE").GetAwaiter().GetResult());
             }
         }
 
