@@ -6,6 +6,23 @@ using Obledex.Storage;
 
 namespace billiard
 {
+    static class DialogLayout
+    {
+        /// <summary>
+        /// The layout of SetupAdminForm: the header, then a box of captions and fields in two
+        /// columns.
+        /// </summary>
+        internal static TableLayoutPanel Fields(Form form, string title, string subtitle)
+        {
+            var layout = AccountUi.Layout(form, title, subtitle);
+            layout.RowStyles[1].Height = 0; layout.RowStyles[2].Height = 0;
+            var box = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
+            box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35)); box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
+            layout.Controls.Add(box, 0, 3);
+            return box;
+        }
+    }
+
     /// <summary>
     /// Login: an active user whose trimmed name matches without regard to case and whose password
     /// hashes to the stored SHA-256 hex, as UserManagement writes it.
@@ -18,11 +35,7 @@ namespace billiard
         public frmLogin()
         {
             AccountUi.Form(this, "ورود به نرم‌افزار"); Size = new Size(640, 460);
-            var layout = AccountUi.Layout(this, Branding.Name, Licensing.StatusText);
-            layout.RowStyles[1].Height = 0; layout.RowStyles[2].Height = 0;
-            var box = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
-            box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35)); box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
-            layout.Controls.Add(box, 0, 3);
+            var box = DialogLayout.Fields(this, Branding.Name, Licensing.StatusText);
             var user = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(8) };
             var password = new TextBox { Dock = DockStyle.Fill, Margin = new Padding(8), UseSystemPasswordChar = true };
             box.Controls.Add(AccountUi.Caption("نام کاربری"), 0, 0); box.Controls.Add(user, 1, 0);
@@ -63,11 +76,7 @@ namespace billiard
         public frmCode()
         {
             AccountUi.Form(this, "کد مشتری"); Size = new Size(640, 440);
-            var layout = AccountUi.Layout(this, "کد مشتری", "کد مشتری را وارد کنید.");
-            layout.RowStyles[1].Height = 0; layout.RowStyles[2].Height = 0;
-            var box = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
-            box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35)); box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
-            layout.Controls.Add(box, 0, 3);
+            var box = DialogLayout.Fields(this, "کد مشتری", "کد مشتری را وارد کنید.");
             var ok = AccountUi.Button("تأیید", Color.SeaGreen);
             box.Controls.Add(AccountUi.Caption("کد مشتری"), 0, 0); box.Controls.Add(code, 1, 0); box.Controls.Add(ok, 1, 1);
             AcceptButton = ok;
@@ -80,11 +89,7 @@ namespace billiard
         public frmAddCustomer()
         {
             AccountUi.Form(this, "مشتری جدید"); Size = new Size(700, 620);
-            var layout = AccountUi.Layout(this, "مشتری جدید", "کد مشتری یکتا است؛ تخفیف به درصد.");
-            layout.RowStyles[1].Height = 0; layout.RowStyles[2].Height = 0;
-            var box = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, ColumnCount = 2, Padding = new Padding(12) };
-            box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 35)); box.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 65));
-            layout.Controls.Add(box, 0, 3);
+            var box = DialogLayout.Fields(this, "مشتری جدید", "کد مشتری یکتا است؛ تخفیف به درصد.");
             var discount = new NumericUpDown { Minimum = 0, Maximum = 100, RightToLeft = RightToLeft.No };
             Control[] fields = { new TextBox(), new TextBox(), new TextBox(), new TextBox(), new TextBox(), discount };
             string[] labels = { "کد مشتری", "نام", "نام خانوادگی", "تلفن", "کمد", "تخفیف (درصد)" };

@@ -69,6 +69,11 @@ namespace billiard.Tests
 
         internal long Number(string sql, params object[] values) { return Convert.ToInt64(Scalar(sql, values)); }
 
-        public void Dispose() { Environment.CurrentDirectory = previous; }
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = previous;
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(Folder, true);
+        }
     }
 }
