@@ -58,8 +58,9 @@ namespace billiard
             accessLevel = userName = null;
             if (string.IsNullOrWhiteSpace(user) || string.IsNullOrEmpty(password)) return false;
             var found = CustomerAccounts.Query(connection, "SELECT username,password_hash,access_level FROM users WHERE lower(trim(username))=lower(@name) AND is_active=1", "@name", user.Trim());
+            string hash = UserManagement.Hash(password);
             foreach (DataRow row in found.Rows)
-                if (Convert.ToString(row["password_hash"]) == UserManagement.Hash(password))
+                if (Convert.ToString(row["password_hash"]) == hash)
                 {
                     accessLevel = Convert.ToString(row["access_level"]); userName = Convert.ToString(row["username"]).Trim();
                     return true;
