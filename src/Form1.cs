@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace billiard
@@ -79,8 +80,9 @@ namespace billiard
             DataTable tables = CustomerAccounts.Query(connection, "SELECT t.id,t.table_name,t.table_type,t.price_per_hour,g.id AS game_id,g.start_time FROM tables_data t LEFT JOIN games g ON g.table_id=t.id AND g.status=1 ORDER BY t.layout_slot,t.id");
             Size size = CardSize();
             board.SuspendLayout();
-            foreach (Control old in board.Controls) old.Dispose();
-            board.Controls.Clear();
+            // A disposed card leaves board.Controls, so the old cards are copied out first; each
+            // card's menu is not its child and goes with it.
+            foreach (Control old in board.Controls.Cast<Control>().ToArray()) { old.ContextMenuStrip.Dispose(); old.Dispose(); }
             foreach (DataRow row in tables.Rows)
             {
                 int table = Convert.ToInt32(row["id"]);

@@ -68,7 +68,7 @@ namespace billiard.Tests
                 AppSettings.SetValue("wallpaper", "2");
                 using (var form = new Form1())
                 {
-                    form.LoadTables(); form.LoadWallpaper();
+                    form.LoadTables(); form.LoadTables(); form.LoadWallpaper();
                     var board = (FlowLayoutPanel)form.Controls.Find("board", true).Single();
                     Assert.Equal(new object[] { 3, 2, 1 }, board.Controls.Cast<Control>().Select(c => c.Tag).ToArray());
                     Assert.Contains("اسنوکر 2", board.Controls[1].Controls.Cast<Control>().Select(c => c.Text));
