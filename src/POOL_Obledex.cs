@@ -73,7 +73,7 @@ namespace billiard
                 info.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
                 Panel p = new Panel { Dock = DockStyle.Fill };
                 Label title = new Label { Dock = DockStyle.Top, Height = 28, Text = titles[i], ForeColor = Color.LightGray, TextAlign = ContentAlignment.MiddleCenter };
-                Label v = values[i]; v.AutoSize = false; v.Dock = DockStyle.Fill; v.Font = Font;
+                Label v = values[i]; v.AutoSize = false; v.Dock = DockStyle.Fill; v.Font = Font; v.Visible = true;
                 v.TextAlign = ContentAlignment.MiddleCenter; v.ForeColor = Color.White;
                 p.Controls.Add(v); p.Controls.Add(title); info.Controls.Add(p, i, 0);
             }

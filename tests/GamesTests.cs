@@ -77,6 +77,9 @@ namespace billiard.Tests
                     var parts = (DataGridView)bill.Controls.Find("dgvParts", true).Single();
                     Assert.Equal(console, Convert.ToInt64(parts.Rows[0].Cells["خدمات کنسول"].Value));
                     Assert.Equal(minutes, Convert.ToInt64(parts.Rows[0].Cells["دقیقه"].Value));
+                    var end = bill.Controls.Find("lblEnd", true).Single();
+                    Assert.True(end.Visible);
+                    Assert.Equal(PersianDates.Display(db.Scalar("SELECT end_time FROM games")), end.Text);
                     bill.Close();
                 }
             }
