@@ -68,6 +68,9 @@ namespace billiard
             // cannot be parsed is left as it is, and the DataError handler shows a message instead
             // of throwing.
             dgvTables.CellParsing += (s, e) => { if (!IsPriceColumn(dgvTables.Columns[e.ColumnIndex].Name)) return; decimal v; if (Money.TryParse(Convert.ToString(e.Value), out v)) { e.Value = (long)v; e.ParsingApplied = true; } }; dgvTables.DataError += (s, e) => { e.ThrowException = false; MessageBox.Show(this, "مقدار واردشده معتبر نیست."); };
+            // Mono's grid never raises CellParsing, so the price columns' cells parse a typed price
+            // themselves, the same way.
+            dgvTables.ColumnAdded += (s, e) => { if (IsPriceColumn(e.Column.Name)) e.Column.CellTemplate = new PriceCell(); };
         }
 
         public Form1 parentForm;
@@ -150,6 +153,11 @@ namespace billiard
         }
 
         static bool IsPriceColumn(string name) { return name == "price_per_hour" || name == "online_rate" || name == "controller_rate"; }
+        sealed class PriceCell : DataGridViewTextBoxCell
+        {
+            public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle, TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter)
+            { decimal v; return Money.TryParse(Convert.ToString(formattedValue), out v) ? (object)(long)v : base.ParseFormattedValue(formattedValue, cellStyle, formattedValueTypeConverter, valueTypeConverter); }
+        }
 
         private void LoadPorts()
         {

@@ -55,6 +55,32 @@ namespace billiard.Tests
         }
 
         [Fact]
+        public void TypedTablePriceIsSavedAndShownOnItsCardButZeroIsRefused()
+        {
+            using (var db = new TestDatabase())
+            using (var form = new Form1())
+            using (var settings = new frmSettings { parentForm = form })
+            using (var closer = new Timer { Interval = 500, Enabled = true })
+            {
+                // A message box that waits for a click is closed, so a refused price fails the test.
+                closer.Tick += delegate { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form && f != settings).ToArray()) open.Close(); };
+                TableCatalog.Create(TestDatabase.Connection, "Pool", "بیلیارد", 60000, 0, "pool");
+                form.Show(); settings.Show();
+                var grid = (DataGridView)settings.Controls.Find("dgvTables", true).Single();
+                grid.CurrentCell = grid.Rows[0].Cells["price_per_hour"];
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "0";
+                Assert.False(grid.EndEdit());
+                grid.EditingControl.Text = "650000";
+                Func<Control, System.Collections.Generic.IEnumerable<Control>> all = null;
+                all = parent => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(all(c)));
+                all(settings).OfType<Button>().Single(b => b.Text == "ذخیره تنظیمات").PerformClick();
+                Assert.Equal(650000, db.Number("SELECT price_per_hour FROM tables_data"));
+                Assert.Contains("650,000 ریال در ساعت", all(form).Select(c => c.Text));
+            }
+        }
+
+        [Fact]
         public void BoardShowsATableCardEachInLayoutOrderWithTheWallpaperBehind()
         {
             using (var db = new TestDatabase())
