@@ -53,7 +53,7 @@ namespace billiard {
    var p=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,Padding=new Padding(16)};
    layout.Controls.Add(p,0,3);
    var online=new CheckBox{AutoSize=true,Text="بازی آنلاین • ساعتی "+Money.Format(Convert.ToDecimal(d["online_rate"]))+" ریال"};
-   var count=new NumericUpDown{Minimum=0,Maximum=7,Width=110};
+   var count=new NumericUpDown{Minimum=0,Maximum=7,Width=110,RightToLeft=RightToLeft.No};
    p.Controls.Add(online);p.Controls.Add(AccountUi.Caption("تعداد دسته اضافی • هر دسته ساعتی "+Money.Format(Convert.ToDecimal(d["controller_rate"]))+" ریال"));p.Controls.Add(count);
    var s=CustomerAccounts.Query(connection,"SELECT s.* FROM console_sessions s JOIN games g ON g.id=s.game_id WHERE g.table_id=@id AND g.status=1 AND s.end_time IS NULL",new object[]{"@id",table});
    // Starts from the open session's values, so pressing save without edits reapplies the same

@@ -18,8 +18,8 @@ namespace billiard
         private TextBox numPrice;
         readonly string connection = "Data Source=billiard.db;Version=3;";
         readonly CheckBox batch = new CheckBox { Text = "ساخت گروهی", AutoSize = true };
-        readonly NumericUpDown first = new NumericUpDown { Minimum = 0, Maximum = 9999, Value = 1, Width = 90 };
-        readonly NumericUpDown count = new NumericUpDown { Minimum = 1, Maximum = 100, Value = 5, Width = 90 };
+        readonly NumericUpDown first = new NumericUpDown { Minimum = 0, Maximum = 9999, Value = 1, Width = 90, RightToLeft = RightToLeft.No };
+        readonly NumericUpDown count = new NumericUpDown { Minimum = 1, Maximum = 100, Value = 5, Width = 90, RightToLeft = RightToLeft.No };
         readonly Label preview = new Label { AutoSize = true, MaximumSize = new Size(420, 0) };
         public Form1 parentForm;
 
