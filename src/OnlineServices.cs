@@ -35,7 +35,9 @@ namespace billiard
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.PersistKeyInCsp = false; rsa.FromXmlString(publicKeyXml);
-                    return rsa.VerifyData(data, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(signature ?? ""));
+                    // Mono's VerifyData throws for an empty signature, where Windows returns false.
+                    byte[] signed = Convert.FromBase64String(signature ?? "");
+                    return signed.Length > 0 && rsa.VerifyData(data, CryptoConfig.MapNameToOID("SHA256"), signed);
                 }
             }
             catch (CryptographicException) { return false; }
@@ -96,7 +98,8 @@ namespace billiard
         {
             int pid;
             if (args.Length != 3 || args[0] != "--apply-obledex-update" || !int.TryParse(args[2], out pid)) return false;
-            try { using (var old = Process.GetProcessById(pid)) old.WaitForExit(); }
+            // Mono's WaitForExit returns at once for a process that is not this one's child.
+            try { using (var old = Process.GetProcessById(pid)) while (!old.HasExited) System.Threading.Thread.Sleep(200); }
             catch (ArgumentException) { }
             File.Copy(Assembly.GetExecutingAssembly().Location, args[1], true);
             Process.Start(new ProcessStartInfo(args[1]) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(args[1])) });

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -98,6 +99,7 @@ namespace billiard.Tests
                     new ReleaseInfo { url = url, size = file.Length + 1, sha256 = hash, signature = "" },
                     new ReleaseInfo { url = url, size = file.Length, sha256 = new string('0', 64), signature = "" },
                     new ReleaseInfo { url = url, size = file.Length, sha256 = hash, signature = Convert.ToBase64String(new byte[256]) },
+                    new ReleaseInfo { url = url, size = file.Length, sha256 = hash, signature = "" },
                 })
                 {
                     var error = Assert.ThrowsAny<Exception>(() => OnlineServices.Download(release).GetAwaiter().GetResult());
@@ -109,7 +111,7 @@ namespace billiard.Tests
         }
 
         [Fact]
-        public void ApplyUpdateReplacesTheTargetWithThisProgram()
+        public void ApplyUpdateReplacesTheTargetWithThisProgramOnceTheOldOneHasEnded()
         {
             Assert.False(OnlineServices.ApplyIfRequested(new string[0]));
             Assert.False(OnlineServices.ApplyIfRequested(new[] { "--other", "x", "1" }));
@@ -120,8 +122,15 @@ namespace billiard.Tests
             string display = Environment.GetEnvironmentVariable("DISPLAY");
             // The started copy has no display, so it ends at once instead of opening windows.
             Environment.SetEnvironmentVariable("DISPLAY", null);
-            try { Assert.True(OnlineServices.ApplyIfRequested(new[] { "--apply-obledex-update", target, "999999" })); }
-            finally { Environment.SetEnvironmentVariable("DISPLAY", display); }
+            // The old program is not this process's child: a shell starts it, reaps it and prints its pid.
+            using (var shell = Process.Start(new ProcessStartInfo("sh", "-c 'sleep 2 & echo $!; wait'") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string old = shell.StandardOutput.ReadLine();
+                var waited = Stopwatch.StartNew();
+                try { Assert.True(OnlineServices.ApplyIfRequested(new[] { "--apply-obledex-update", target, old })); }
+                finally { Environment.SetEnvironmentVariable("DISPLAY", display); }
+                Assert.InRange(waited.ElapsedMilliseconds, 1500, 10000);
+            }
             Assert.Equal(File.ReadAllBytes(typeof(OnlineServices).Assembly.Location), File.ReadAllBytes(target));
         }
     }
