@@ -64,13 +64,11 @@ namespace billiard
             // price_per_hour but accepted in online_rate. Setting Cancel keeps the user in the
             // cell until the value passes.
             dgvTables.CellValidating += (s, e) => { if (e.RowIndex < 0 || !IsPriceColumn(dgvTables.Columns[e.ColumnIndex].Name)) return; decimal v; if (!Money.TryParse(Convert.ToString(e.FormattedValue), out v) || (dgvTables.Columns[e.ColumnIndex].Name == "price_per_hour" && v <= 0) || v > int.MaxValue) { e.Cancel = true; dgvTables.Rows[e.RowIndex].ErrorText = "قیمت صحیح مثبت وارد کنید."; } else dgvTables.Rows[e.RowIndex].ErrorText = ""; };
-            // A parsed price is stored as a whole long, so any fraction is dropped. Text that
-            // cannot be parsed is left as it is, and the DataError handler shows a message instead
-            // of throwing.
-            dgvTables.CellParsing += (s, e) => { if (!IsPriceColumn(dgvTables.Columns[e.ColumnIndex].Name)) return; decimal v; if (Money.TryParse(Convert.ToString(e.Value), out v)) { e.Value = (long)v; e.ParsingApplied = true; } }; dgvTables.DataError += (s, e) => { e.ThrowException = false; MessageBox.Show(this, "مقدار واردشده معتبر نیست."); };
-            // Mono's grid never raises CellParsing, so the price columns' cells parse a typed price
-            // themselves, the same way.
-            dgvTables.ColumnAdded += (s, e) => { if (IsPriceColumn(e.Column.Name)) e.Column.CellTemplate = new PriceCell(); };
+            // The price columns' cells parse a typed price themselves, since Mono's grid never
+            // raises CellParsing. A parsed price is stored as a whole long, so any fraction is
+            // dropped. Text that cannot be parsed is left as it is, and the DataError handler shows
+            // a message instead of throwing.
+            dgvTables.ColumnAdded += (s, e) => { if (IsPriceColumn(e.Column.Name)) e.Column.CellTemplate = new PriceCell(); }; dgvTables.DataError += (s, e) => { e.ThrowException = false; MessageBox.Show(this, "مقدار واردشده معتبر نیست."); };
         }
 
         public Form1 parentForm;
