@@ -49,17 +49,7 @@ namespace billiard
         internal static bool Verify(string challenge, string token)
         {
             challenge = (challenge ?? "").Replace("\r\n", "\n").Trim();
-            try
-            {
-                using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
-                {
-                    rsa.PersistKeyInCsp = false; rsa.FromXmlString(PublicKey);
-                    return rsa.VerifyData(Encoding.UTF8.GetBytes(challenge),
-                        CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(token));
-                }
-            }
-            catch (CryptographicException) { return false; }
-            catch (FormatException) { return false; }
+            return OnlineServices.Verify(Encoding.UTF8.GetBytes(challenge), token, PublicKey);
         }
         internal static byte[] Read(Stream stream, int count)
         {

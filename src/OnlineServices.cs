@@ -28,7 +28,11 @@ namespace billiard
             return new Uri(new Uri(server.TrimEnd('/') + "/"), path);
         }
 
-        static bool Verify(byte[] data, string signature, string publicKeyXml)
+        /// <summary>
+        /// The one check of a base64 RSA-SHA256 signature: licences, update files and the support
+        /// token of the admin reset.
+        /// </summary>
+        internal static bool Verify(byte[] data, string signature, string publicKeyXml)
         {
             try
             {

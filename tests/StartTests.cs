@@ -28,6 +28,20 @@ namespace billiard.Tests
         }
 
         [Fact]
+        public void AdminResetWithAnEmptyOrForeignTokenIsRefusedAndThePasswordStays()
+        {
+            using (var db = new TestDatabase())
+            {
+                string level, name;
+                UserManagement.BootstrapAdmin(TestDatabase.Connection, "12345678");
+                string challenge = AdminRecovery.Request(TestDatabase.Connection);
+                foreach (string token in new[] { "", Convert.ToBase64String(new byte[256]) })
+                    Assert.Equal("مجوز پشتیبانی معتبر نیست.", Assert.Throws<InvalidOperationException>(() => AdminRecovery.Reset(TestDatabase.Connection, challenge, token, "new-password")).Message);
+                Assert.True(frmLogin.TryLogin(TestDatabase.Connection, "admin", "12345678", out level, out name));
+            }
+        }
+
+        [Fact]
         public void AddedUserLogsInWithItsRoleUntilDeactivated()
         {
             using (var db = new TestDatabase())
