@@ -233,7 +233,7 @@ namespace billiard
                         DateTime created = DateTime.Parse(Convert.ToString(v), null, System.Globalization.DateTimeStyles.RoundtripKind);
                         if (DateTime.UtcNow < created || DateTime.UtcNow - created >= TimeSpan.FromHours(48)) throw new InvalidOperationException("درخواست منقضی شده است؛ درخواست جدید بسازید.");
                     }
-                    string hash; using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password))).Replace("-", "").ToLowerInvariant();
+                    string hash = UserManagement.Hash(password);
                     using (Obledex.Storage.SQLiteCommand upd = new Obledex.Storage.SQLiteCommand("UPDATE users SET password_hash=@hash,is_active=1,access_level='Admin' WHERE lower(trim(username))='admin'", c, tr))
                     { upd.Parameters.AddWithValue("@hash", hash); if (upd.ExecuteNonQuery() != 1) throw new InvalidOperationException("حساب admin پیدا نشد."); }
                     using (Obledex.Storage.SQLiteCommand cleanup = new Obledex.Storage.SQLiteCommand("DELETE FROM support_admin_reset;INSERT INTO support_recovery_log(event_date,action) VALUES(@time,'owner-authorized-admin-reset')", c, tr))

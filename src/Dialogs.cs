@@ -25,7 +25,7 @@ namespace billiard
 
     /// <summary>
     /// Login: an active user whose trimmed name matches without regard to case and whose password
-    /// hashes to the stored SHA-256 hex, as UserManagement writes it.
+    /// verifies against the stored hash (UserManagement.Verify).
     /// </summary>
     public sealed class frmLogin : Form
     {
@@ -58,9 +58,8 @@ namespace billiard
             accessLevel = userName = null;
             if (string.IsNullOrWhiteSpace(user) || string.IsNullOrEmpty(password)) return false;
             var found = CustomerAccounts.Query(connection, "SELECT username,password_hash,access_level FROM users WHERE lower(trim(username))=lower(@name) AND is_active=1", "@name", user.Trim());
-            string hash = UserManagement.Hash(password);
             foreach (DataRow row in found.Rows)
-                if (Convert.ToString(row["password_hash"]) == hash)
+                if (UserManagement.Verify(password, Convert.ToString(row["password_hash"])))
                 {
                     accessLevel = Convert.ToString(row["access_level"]); userName = Convert.ToString(row["username"]).Trim();
                     return true;

@@ -44,8 +44,21 @@ namespace billiard {
             if(string.IsNullOrWhiteSpace(password)||password.Length<8)throw new InvalidOperationException("رمز مدیر باید حداقل ۸ نویسه باشد.");
             using(var db=new SQLiteConnection(connection)){db.Open();using(var tx=db.BeginTransaction()){using(var c=new SQLiteCommand("SELECT count(*) FROM users",db,tx))if(Convert.ToInt32(c.ExecuteScalar())!=0)throw new InvalidOperationException("حساب اولیه قبلاً ایجاد شده است.");using(var cmd=new SQLiteCommand("INSERT INTO users(username,password_hash,full_name,access_level,is_active) VALUES('admin',@password,'مدیر','Admin',1)",db,tx)){cmd.Parameters.AddWithValue("@password",Hash(password));cmd.ExecuteNonQuery();}tx.Commit();}}
         }
+        /// <summary>
+        /// PBKDF2-SHA256 over a random salt of its own, kept as "pbkdf2$iterations$salt$hash" in
+        /// Base64, so equal passwords store different hashes.
+        /// </summary>
         internal static string Hash(string password) {
-            using (var sha=SHA256.Create()) return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(password)).Select(b=>b.ToString("x2")));
+            using (var kdf=new Rfc2898DeriveBytes(password,16,100000,HashAlgorithmName.SHA256)) return "pbkdf2$100000$"+Convert.ToBase64String(kdf.Salt)+"$"+Convert.ToBase64String(kdf.GetBytes(32));
+        }
+        /// <summary>
+        /// Checks a password against what Hash stored, or against the unsalted SHA-256 hex that
+        /// earlier versions stored.
+        /// </summary>
+        internal static bool Verify(string password,string stored) {
+            var parts=(stored??"").Split('$');
+            if (parts.Length!=4||parts[0]!="pbkdf2") using (var sha=SHA256.Create()) return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(password)).Select(b=>b.ToString("x2")))==stored;
+            using (var kdf=new Rfc2898DeriveBytes(password,Convert.FromBase64String(parts[2]),int.Parse(parts[1]),HashAlgorithmName.SHA256)) return Convert.ToBase64String(kdf.GetBytes(32))==parts[3];
         }
     }
 }

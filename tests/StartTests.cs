@@ -24,6 +24,13 @@ namespace billiard.Tests
                 Assert.False(frmLogin.TryLogin(TestDatabase.Connection, "", "", out level, out name));
                 Assert.True(frmLogin.TryLogin(TestDatabase.Connection, "  ADMIN ", "12345678", out level, out name));
                 Assert.Equal(new[] { "Admin", "admin" }, new[] { level, name });
+                // Salted: the same password stores another hash; an unsalted SHA-256 hex that an
+                // earlier version stored still logs in.
+                UserManagement.Add(TestDatabase.Connection, "reza", "12345678", "Reza", "K", "Operator");
+                Assert.Equal(2, db.Number("SELECT COUNT(DISTINCT password_hash) FROM users"));
+                db.Scalar("UPDATE users SET password_hash=@a WHERE username='reza'", "ef797c8118f02dfb649607dd5d3f8c7623048c9c063d532cc95c5ed7a898a64f");
+                Assert.True(frmLogin.TryLogin(TestDatabase.Connection, "reza", "12345678", out level, out name));
+                Assert.False(frmLogin.TryLogin(TestDatabase.Connection, "reza", "12345679", out level, out name));
             }
         }
 
@@ -86,11 +93,9 @@ namespace billiard.Tests
                 grid.EditingControl.Text = "0";
                 Assert.False(grid.EndEdit());
                 grid.EditingControl.Text = "650000";
-                Func<Control, System.Collections.Generic.IEnumerable<Control>> all = null;
-                all = parent => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(all(c)));
-                all(settings).OfType<Button>().Single(b => b.Text == "ذخیره تنظیمات").PerformClick();
+                TestHome.All(settings).OfType<Button>().Single(b => b.Text == "ذخیره تنظیمات").PerformClick();
                 Assert.Equal(650000, db.Number("SELECT price_per_hour FROM tables_data"));
-                Assert.Contains("650,000 ریال در ساعت", all(form).Select(c => c.Text));
+                Assert.Contains("650,000 ریال در ساعت", TestHome.All(form).Select(c => c.Text));
             }
         }
 

@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Obledex.Storage;
 using Xunit;
 
@@ -28,6 +33,22 @@ namespace billiard.Tests
             CurrentUser.AccessLevel = "Admin"; CurrentUser.UserName = "admin";
             ready = true;
         }
+
+        /// <summary>
+        /// Every control below the parent, at any depth.
+        /// </summary>
+        internal static IEnumerable<Control> All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))); }
+    }
+
+    /// <summary>
+    /// The current culture becomes th-TH, whose calendar is not the Gregorian one, as fa-IR's is
+    /// Persian on Windows (Mono's fa-IR keeps the Gregorian calendar).
+    /// </summary>
+    sealed class OtherCalendar : IDisposable
+    {
+        readonly CultureInfo previous = Thread.CurrentThread.CurrentCulture;
+        internal OtherCalendar() { Thread.CurrentThread.CurrentCulture = new CultureInfo("th-TH"); }
+        public void Dispose() { Thread.CurrentThread.CurrentCulture = previous; }
     }
 
     /// <summary>
