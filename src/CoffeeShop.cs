@@ -84,13 +84,13 @@ namespace billiard {
      // Customer balances go to zero and every table is marked free (status 0), matching the
      // emptied games.
      Execute(con,tr,"UPDATE customers SET account_balance=0; UPDATE tables_data SET status=0;");foreach(var t in triggers)Execute(con,tr,t.Value);
-     using(var c=new SQLiteCommand("INSERT INTO maintenance_log(action,created_at,operator_name,backup_path) VALUES('new-period',@now,@user,@path)",con,tr)){c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));c.Parameters.AddWithValue("@user",CurrentUser.UserName??"");c.Parameters.AddWithValue("@path",backup);c.ExecuteNonQuery();}
+     using(var c=new SQLiteCommand("INSERT INTO maintenance_log(action,created_at,operator_name,backup_path) VALUES('new-period',@now,@user,@path)",con,tr)){c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));c.Parameters.AddWithValue("@user",CurrentUser.UserName??"");c.Parameters.AddWithValue("@path",backup);c.ExecuteNonQuery();}
      tr.Commit();return backup;}}}
   /// <summary>
   /// Reports are hidden through report_hidden rather than deleted, so history rows stay and the
   /// backup path is logged.
   /// </summary>
-  internal static string ClearReportList(string connection){Licensing.Demand();AppSecurity.RequireAdmin();using(var con=new SQLiteConnection(connection)){con.Open();var backup=Backup(con,connection,"before-clear-reports");using(var tr=con.BeginTransaction()){Execute(con,tr,"UPDATE game_history SET report_hidden=1");using(var c=new SQLiteCommand("INSERT INTO maintenance_log(action,created_at,operator_name,backup_path) VALUES('clear-report-list',@now,@user,@path)",con,tr)){c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));c.Parameters.AddWithValue("@user",CurrentUser.UserName??"");c.Parameters.AddWithValue("@path",backup);c.ExecuteNonQuery();}tr.Commit();return backup;}}}
+  internal static string ClearReportList(string connection){Licensing.Demand();AppSecurity.RequireAdmin();using(var con=new SQLiteConnection(connection)){con.Open();var backup=Backup(con,connection,"before-clear-reports");using(var tr=con.BeginTransaction()){Execute(con,tr,"UPDATE game_history SET report_hidden=1");using(var c=new SQLiteCommand("INSERT INTO maintenance_log(action,created_at,operator_name,backup_path) VALUES('clear-report-list',@now,@user,@path)",con,tr)){c.Parameters.AddWithValue("@now",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));c.Parameters.AddWithValue("@user",CurrentUser.UserName??"");c.Parameters.AddWithValue("@path",backup);c.ExecuteNonQuery();}tr.Commit();return backup;}}}
   static void Execute(SQLiteConnection con,SQLiteTransaction tr,string sql){using(var c=new SQLiteCommand(sql,con,tr))c.ExecuteNonQuery();}
  }
  static class Branding {

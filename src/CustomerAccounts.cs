@@ -39,10 +39,10 @@ foreach(int id in partIds.Distinct()){using(var chk=new SQLiteCommand("SELECT IF
 // Only current-game parts have a paid column, so that flag is set for them and not for history
 // parts.
 using(var upd=new SQLiteCommand("UPDATE "+table+" SET payment_type=1"+(history?"":", paid=1")+" WHERE id=@id",con,tr)){upd.Parameters.AddWithValue("@id",id);upd.ExecuteNonQuery();}
-using(var log=new SQLiteCommand("INSERT INTO cash_payment_times("+(history?"history_part_id":"part_id")+",paid_at,work_day_id) VALUES(@id,@date,@day)",con,tr)){log.Parameters.AddWithValue("@id",id);log.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));log.Parameters.AddWithValue("@day",day);log.ExecuteNonQuery();}
+using(var log=new SQLiteCommand("INSERT INTO cash_payment_times("+(history?"history_part_id":"part_id")+",paid_at,work_day_id) VALUES(@id,@date,@day)",con,tr)){log.Parameters.AddWithValue("@id",id);log.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));log.Parameters.AddWithValue("@day",day);log.ExecuteNonQuery();}
 // For history parts, income is written once per part; the NOT EXISTS guard stops a duplicate row
 // when a part is paid again.
-if(history)using(var di=new SQLiteCommand("INSERT INTO daily_income(history_part_id,history_id,income_date,table_name,part_no,amount,payment_type)\r\nSELECT p.id,p.history_id,@date,h.table_name,p.part_no,p.final_amount,1 FROM game_history_parts p JOIN game_history h ON h.id=p.history_id\r\nWHERE p.id=@id AND NOT EXISTS(SELECT 1 FROM daily_income d WHERE d.history_part_id=p.id)",con,tr)){di.Parameters.AddWithValue("@id",id);di.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));di.ExecuteNonQuery();}}
+if(history)using(var di=new SQLiteCommand("INSERT INTO daily_income(history_part_id,history_id,income_date,table_name,part_no,amount,payment_type)\r\nSELECT p.id,p.history_id,@date,h.table_name,p.part_no,p.final_amount,1 FROM game_history_parts p JOIN game_history h ON h.id=p.history_id\r\nWHERE p.id=@id AND NOT EXISTS(SELECT 1 FROM daily_income d WHERE d.history_part_id=p.id)",con,tr)){di.Parameters.AddWithValue("@id",id);di.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));di.ExecuteNonQuery();}}
 tr.Commit();}}}
 /// <summary>
 /// When a part moves into history, its account and cash records are pointed at the new history part
@@ -61,7 +61,7 @@ internal static void Receive(string connectionString,string code,decimal amount,
   // An unknown customer, or an amount above the stored balance, is refused, so a receipt never
   // pushes the balance below zero.
   using(var bal=new SQLiteCommand("SELECT account_balance FROM customers WHERE code=@code",con,tr)){bal.Parameters.AddWithValue("@code",code);object bObj=bal.ExecuteScalar();if(bObj==null||amount>Convert.ToDecimal(bObj))throw new InvalidOperationException("مبلغ دریافتی بیشتر از مانده بدهی مشتری است.");}
-  using(var cmd=new SQLiteCommand("INSERT INTO customer_receipts\r\n(request_id,customer_code,amount,received_at,work_day_id,operator_name,note)\r\nVALUES(@request,@code,@amount,@date,@day,@operator,@note)",con,tr)){cmd.Parameters.AddWithValue("@request",requestId);cmd.Parameters.AddWithValue("@code",code);cmd.Parameters.AddWithValue("@amount",amount);cmd.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));cmd.Parameters.AddWithValue("@day",day);cmd.Parameters.AddWithValue("@operator",CurrentUser.UserName);cmd.Parameters.AddWithValue("@note",note??"");cmd.ExecuteNonQuery();}
+  using(var cmd=new SQLiteCommand("INSERT INTO customer_receipts\r\n(request_id,customer_code,amount,received_at,work_day_id,operator_name,note)\r\nVALUES(@request,@code,@amount,@date,@day,@operator,@note)",con,tr)){cmd.Parameters.AddWithValue("@request",requestId);cmd.Parameters.AddWithValue("@code",code);cmd.Parameters.AddWithValue("@amount",amount);cmd.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));cmd.Parameters.AddWithValue("@day",day);cmd.Parameters.AddWithValue("@operator",CurrentUser.UserName);cmd.Parameters.AddWithValue("@note",note??"");cmd.ExecuteNonQuery();}
   tr.Commit();}}}
 /// <summary>
 /// Returns the total charged. Current parts are charged amount minus discount (for example 50000 -
@@ -79,7 +79,7 @@ using(var upd=new SQLiteCommand("UPDATE "+table+" SET payment_type=2, customer_c
 // total.
 using(var ins=new SQLiteCommand(history?
 "INSERT INTO customer_account_entries(customer_code,amount,entry_date,table_name,work_day_id,history_part_id)\r\nSELECT p.customer_code,p.final_amount,@date,h.table_name,h.work_day_id,p.id FROM game_history_parts p JOIN game_history h ON h.id=p.history_id WHERE p.id=@id":
-"INSERT INTO customer_account_entries(customer_code,amount,entry_date,table_name,work_day_id,part_id)\r\nSELECT p.customer_code,p.amount-IFNULL(p.discount,0),@date,t.table_name,g.work_day_id,p.id FROM game_parts p JOIN games g ON g.id=p.game_id JOIN tables_data t ON t.id=g.table_id WHERE p.id=@id",con,tr)){ins.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));ins.Parameters.AddWithValue("@id",id);if(ins.ExecuteNonQuery()!=1)throw new InvalidOperationException("اطلاعات بازی برای ثبت حساب کامل نیست.");}}
+"INSERT INTO customer_account_entries(customer_code,amount,entry_date,table_name,work_day_id,part_id)\r\nSELECT p.customer_code,p.amount-IFNULL(p.discount,0),@date,t.table_name,g.work_day_id,p.id FROM game_parts p JOIN games g ON g.id=p.game_id JOIN tables_data t ON t.id=g.table_id WHERE p.id=@id",con,tr)){ins.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",System.Globalization.CultureInfo.InvariantCulture));ins.Parameters.AddWithValue("@id",id);if(ins.ExecuteNonQuery()!=1)throw new InvalidOperationException("اطلاعات بازی برای ثبت حساب کامل نیست.");}}
 tr.Commit();return total;}}}
 /// <summary>
 /// Rows whose id is zero or below are the game-start row, not saved parts, and cannot be charged.

@@ -1201,7 +1201,7 @@ tr
             cmd2.Parameters.AddWithValue(
                 "@end_time",
                 DateTime.Now
-                    .ToString("yyyy-MM-dd HH:mm:ss"));
+                    .ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
 
             cmd2.Parameters.AddWithValue(
                 "@total_minutes",
@@ -1241,7 +1241,7 @@ tr
             cmd2.Parameters.AddWithValue(
                 "@close_date",
                 DateTime.Now
-                .ToString("yyyy-MM-dd HH:mm:ss"));
+                .ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
             cmd2.Parameters.AddWithValue(
             "@operator_name","");
             cmd2.Parameters.AddWithValue(
@@ -1555,7 +1555,7 @@ VALUES
                     "@income_date",
                     DateTime.Now
                     .ToString(
-                    "yyyy-MM-dd HH:mm:ss"));
+                    "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
 
 
                 cmd.Parameters.AddWithValue(

@@ -110,7 +110,7 @@ namespace billiard
                     using(var sale=new SQLiteCommand("INSERT INTO cafe_direct_sales(request_id,cart_key,sale_time,work_day_id,operator_name,total) VALUES(@r,@key,@date,@day,@user,@total)",con,tr))
                     {
                         sale.Parameters.AddWithValue("@r",request);sale.Parameters.AddWithValue("@key",key);
-                        sale.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));sale.Parameters.AddWithValue("@day",day);
+                        sale.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture));sale.Parameters.AddWithValue("@day",day);
                         sale.Parameters.AddWithValue("@user",CurrentUser.UserName??"");sale.Parameters.AddWithValue("@total",total);sale.ExecuteNonQuery();
                     }
                     long saleId=con.LastInsertRowId;
@@ -166,7 +166,7 @@ namespace billiard
                         using(var write=new SQLiteCommand(order==null?"INSERT INTO cafe_orders(table_id,product_id,product_name,qty,unit_price,order_time)\r\nSELECT @table,id,name,@qty,price,@date FROM products WHERE id=@product":"UPDATE cafe_orders SET qty=qty+@qty WHERE id=@order",con,tr))
                         {
                             write.Parameters.AddWithValue("@table",table);write.Parameters.AddWithValue("@product",product);write.Parameters.AddWithValue("@qty",quantity);
-                            write.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));write.Parameters.AddWithValue("@order",order??DBNull.Value);write.ExecuteNonQuery();
+                            write.Parameters.AddWithValue("@date",DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss",CultureInfo.InvariantCulture));write.Parameters.AddWithValue("@order",order??DBNull.Value);write.ExecuteNonQuery();
                         }
                     }
                     tr.Commit();

@@ -26,7 +26,7 @@ TRIM(IFNULL(c.first_name,'')||' '||IFNULL(c.last_name,'')) AS 'مشتری',table
 FROM all_payment_report p LEFT JOIN customers c ON c.code=p.customer_code
 WHERE date(event_date) BETWEEN @from AND @to AND (@kind='همه' OR kind=@kind)
 AND (p.customer_code LIKE @search OR table_name LIKE @search OR IFNULL(c.first_name,'')||' '||IFNULL(c.last_name,'') LIKE @search)
-ORDER BY event_date DESC","@from",from.Value.ToString("yyyy-MM-dd"),"@to",to.Value.ToString("yyyy-MM-dd"),"@kind",kind.Text,"@search","%"+search.Text.Trim()+"%");
+ORDER BY event_date DESC","@from",from.Value.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture),"@to",to.Value.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture),"@kind",kind.Text,"@search","%"+search.Text.Trim()+"%");
         decimal game=0,debt=0,sale=0,credit=0;foreach(DataRow row in t.Rows){decimal amount=Convert.ToDecimal(row["مبلغ"]);switch(row["نوع"].ToString()){case "نقدی":game+=amount;break;case "نسیه":credit+=amount;break;case "بوفه مستقیم":sale+=amount;break;default:debt+=amount;break;}}
         AccountUi.SetCard(cards[0],game,true);AccountUi.SetCard(cards[1],debt,true);AccountUi.SetCard(cards[2],sale,true);AccountUi.SetCard(cards[3],game+debt+sale,true);AccountUi.SetCard(cards[4],credit,true);
         grid.DataSource=t;grid.Columns["مبلغ"].HeaderText="مبلغ (ریال)";grid.Columns["مبلغ"].DefaultCellStyle.Format="N0";grid.Columns["تاریخ"].MinimumWidth=155;

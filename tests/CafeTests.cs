@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace billiard.Tests
@@ -33,6 +34,7 @@ namespace billiard.Tests
         public void DirectSaleIsReportedOnceAndASaleBeyondStockChangesNothing()
         {
             using (var db = new TestDatabase())
+            using (new OtherCalendar())
             {
                 CafeService.SaveProduct(TestDatabase.Connection, 0, "Tea", 15000, 10);
                 CafeService.SaveProduct(TestDatabase.Connection, 0, "Cake", 40000, 2);
@@ -42,6 +44,14 @@ namespace billiard.Tests
                 long sale = CafeService.Checkout(TestDatabase.Connection, cart, request);
                 Assert.Equal(sale, CafeService.Checkout(TestDatabase.Connection, cart, request));
                 Assert.Equal(new long[] { 2, 70000 }, new[] { db.Number("SELECT COUNT(*) FROM cafe_sales_report WHERE source=@a", "خرید مستقیم"), db.Number("SELECT SUM(amount) FROM all_payment_report WHERE kind=@a", "بوفه مستقیم") });
+                using (var report = new frmCafeReport())
+                {
+                    report.Show();
+                    var rows = ((DataGridView)report.Controls.Find("dgvCafeReport", true).Single()).Rows.Cast<DataGridViewRow>();
+                    Assert.Equal(2, rows.Count());
+                    Assert.All(rows, row => Assert.Equal(new[] { DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), new MD.PersianDateTime.PersianDateTime(DateTime.Today).ToString("yyyy/MM/dd", null) },
+                        new[] { ((string)row.Cells["event_date"].Value).Substring(0, 10), ((string)row.Cells["تاریخ شمسی"].Value).Substring(0, 10) }));
+                }
                 Assert.Throws<InvalidOperationException>(() => CafeService.Checkout(TestDatabase.Connection, new[] { new CafeLine { ProductId = 1, Quantity = 1, Price = 15000 }, new CafeLine { ProductId = 2, Quantity = 2, Price = 40000 } }, Guid.NewGuid().ToString("N")));
                 Assert.Equal(new long[] { 8, 1, 1 }, new[] { db.Number("SELECT stock FROM products WHERE id=1"), db.Number("SELECT stock FROM products WHERE id=2"), db.Number("SELECT COUNT(*) FROM cafe_direct_sales") });
             }

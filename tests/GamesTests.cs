@@ -89,6 +89,7 @@ namespace billiard.Tests
         public void PartsSettledInCashOrChargedReachTheAccountAndTheReports()
         {
             using (var db = new TestDatabase())
+            using (new OtherCalendar())
             {
                 int table = TableCatalog.Create(TestDatabase.Connection, "Pool", "بیلیارد", 60000, 0, "pool");
                 frmAddCustomer.Save(TestDatabase.Connection, "c1", "Ali", "", "", "", 10);
@@ -106,6 +107,13 @@ namespace billiard.Tests
                 Assert.Equal(new[] { "نسیه", "نقدی", "وصول بدهی" }, payments.Rows.Cast<System.Data.DataRow>().Select(r => (string)r["kind"]).ToArray());
                 Assert.Equal(new[] { charged, db.Number("SELECT amount FROM game_parts WHERE id=1"), 5000 }, payments.Rows.Cast<System.Data.DataRow>().Select(r => (long)r["amount"]).ToArray());
                 Assert.Equal(charged - 5000, db.Number("SELECT balance FROM customer_account_balances WHERE code=@a", "c1"));
+                using (var report = new frmPaymentReport(TestDatabase.Connection))
+                {
+                    report.Show();
+                    var rows = TestHome.All(report).OfType<DataGridView>().Single().Rows.Cast<DataGridViewRow>();
+                    Assert.Equal(3, rows.Count());
+                    Assert.All(rows, row => Assert.StartsWith(DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), (string)row.Cells["تاریخ"].Value));
+                }
             }
         }
     }
