@@ -48,7 +48,7 @@ namespace billiard
                     // that does not meet its rules before any dialog opens.
                     SecureBackup.Password(password.Text);
                     if(password.Text!=repeat.Text)throw new InvalidOperationException("تکرار رمز مطابقت ندارد.");
-                    using(var dialog=new SaveFileDialog{Filter="Obledex encrypted backup|*.karenbackup",
+                    using(var dialog=new SaveFileDialog{Filter="Obledex encrypted backup|*.karenbackup",RestoreDirectory=true,
                         FileName="Obledex-"+DateTime.Now.ToString("yyyyMMdd-HHmm")+".karenbackup"})
                     {
                         if(dialog.ShowDialog(this)!=DialogResult.OK)return;
@@ -103,7 +103,7 @@ namespace billiard
                     if(!recovery)
                     {
                         Licensing.Demand();AppSecurity.RequireAdmin();
-                        using(var connection=new SQLiteConnection("Data Source=billiard.db;Version=3;"))
+                        using(var connection=new SQLiteConnection("Data Source="+Path.Combine(Application.StartupPath,"billiard.db")+";Version=3;"))
                         {
                             connection.Open();
                             using(var open=new SQLiteCommand("SELECT (SELECT count(*) FROM games WHERE status=1)+(SELECT count(*) FROM cafe_orders)",connection))
@@ -111,7 +111,7 @@ namespace billiard
                         }
                     }
                     SecureBackup.Password(password.Text);
-                    using(var dialog=new OpenFileDialog{Filter="Obledex encrypted backup|*.karenbackup"})
+                    using(var dialog=new OpenFileDialog{Filter="Obledex encrypted backup|*.karenbackup",RestoreDirectory=true})
                     {
                         if(dialog.ShowDialog(this)!=DialogResult.OK)return;
                         if(MessageBox.Show(this,"اطلاعات فعلی با محتوای پشتیبان جایگزین می‌شود؛ تغییرات بعد از تاریخ پشتیبان در نسخه بازیابی‌شده نیست. یک کپی از فایل فعلی حفظ می‌شود. ادامه می‌دهید؟","تأیید بازیابی",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;

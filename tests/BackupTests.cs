@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Obledex.Storage;
 using Xunit;
 
@@ -32,6 +33,31 @@ namespace billiard.Tests
                 }
                 DatabaseVault.ProtectLocalBackups("billiard.db");
                 Assert.True(new FileInfo(kept).IsReadOnly);
+            }
+        }
+
+        [Fact]
+        public void RestoreFromTheFormIsRefusedWhileTheProgramsDatabaseHasAnOpenGame()
+        {
+            using (var db = new TestDatabase())
+            {
+                WorkDayManager.StartWorkDay();
+                GameManager.Start(TableCatalog.Create(TestDatabase.Connection, "Pool", "بیلیارد", 60000, 0, "pool"));
+                string program = Path.Combine(Application.StartupPath, "billiard.db");
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                File.Copy("billiard.db", program, true);
+                // A file dialog on Windows leaves the current directory where it browsed.
+                Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(db.Folder, "browsed")).FullName;
+                try
+                {
+                    using (var form = new DatabaseBackupForm())
+                    {
+                        form.Show();
+                        TestHome.All(form).OfType<Button>().Single(b => b.Text == "بازیابی پشتیبان").PerformClick();
+                        Assert.Contains("بازیابی انجام نشد: ابتدا بازی‌ها و سفارش‌های باز را ببندید.", TestHome.All(form).Select(c => c.Text));
+                    }
+                }
+                finally { Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); File.Delete(program); }
             }
         }
 
