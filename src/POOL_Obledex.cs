@@ -19,6 +19,7 @@ namespace billiard
 
         DataTable dtParts;
         DataTable dtCafe;
+        DataGridViewCellFormattingEventHandler partsFormatting;
 
         private string connString = "Data Source=billiard.db;Version=3;";
 
@@ -690,9 +691,10 @@ WHERE game_id=@id",
                     .FullRowSelect;
 
 
-                // A new handler is attached on every LoadParts call, so reloads stack formatting
+                // The previous load's handler is removed first, so reloads do not stack formatting
                 // handlers on the grid.
-                dgvParts.CellFormatting +=
+                dgvParts.CellFormatting -= partsFormatting;
+                partsFormatting =
                     delegate (object s,
                     DataGridViewCellFormattingEventArgs e)
                     {
@@ -725,6 +727,7 @@ WHERE game_id=@id",
                         }
 
                     };
+                dgvParts.CellFormatting += partsFormatting;
 
                 // رنگ وضعیت ستون
                 foreach (DataGridViewRow row in dgvParts.Rows)                {
