@@ -49,7 +49,7 @@ namespace billiard {
         /// Base64, so equal passwords store different hashes.
         /// </summary>
         internal static string Hash(string password) {
-            using (var kdf=new Rfc2898DeriveBytes(password,16,100000,HashAlgorithmName.SHA256)) return "pbkdf2$100000$"+Convert.ToBase64String(kdf.Salt)+"$"+Convert.ToBase64String(kdf.GetBytes(32));
+            using (var kdf=new Rfc2898DeriveBytes(password,16,100000,HashAlgorithmName.SHA256)) return "pbkdf2$"+kdf.IterationCount+"$"+Convert.ToBase64String(kdf.Salt)+"$"+Convert.ToBase64String(kdf.GetBytes(32));
         }
         /// <summary>
         /// Checks a password against what Hash stored, or against the unsalted SHA-256 hex that
