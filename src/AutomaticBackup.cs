@@ -40,17 +40,17 @@ namespace billiard
         private static string[] Settings(string database)
         {
             byte[] encrypted = File.ReadAllBytes(ConfigPath(database));
-            byte[] protectedData = ProtectedData.Unprotect(encrypted, Entropy, DataProtectionScope.CurrentUser);
+            byte[] decrypted = ProtectedData.Unprotect(encrypted, Entropy, DataProtectionScope.CurrentUser);
             try
             {
-                using (MemoryStream input = new MemoryStream(protectedData))
+                using (MemoryStream input = new MemoryStream(decrypted))
                 using (BinaryReader reader = new BinaryReader(input, Encoding.UTF8))
                 {
                     if (reader.ReadInt32() != 1) throw new InvalidDataException("تنظیمات پشتیبان معتبر نیست.");
                     return new[] { reader.ReadString(), reader.ReadString() };
                 }
             }
-            finally { Array.Clear(protectedData, 0, protectedData.Length); }
+            finally { Array.Clear(decrypted, 0, decrypted.Length); }
         }
 
         /// <summary>

@@ -5,12 +5,12 @@ using Obledex.Storage; using System; using System.Collections.Generic; using Sys
 /// </summary>
 internal static void EnsureSchema(string connectionString){using(var con=new SQLiteConnection(connectionString)){con.Open();
  using(var tables=new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE name='account_schema'",con))if(Convert.ToInt32(tables.ExecuteScalar())>0)return;
- string fullPath=new SQLiteConnectionStringBuilder(connectionString).DataSource;
+ string file=new SQLiteConnectionStringBuilder(connectionString).DataSource;
  // An in-memory database has no file to copy, so the backup is skipped for it.
- if(fullPath!=":memory:"){
+ if(file!=":memory:"){
   // The backup sits beside the database file, and the millisecond timestamp keeps repeated
   // upgrades from overwriting each other's backup.
-  string p=Path.GetFullPath(fullPath)+".before-accounts-"+DateTime.Now.ToString("yyyyMMddHHmmssfff")+".bak";
+  string p=Path.GetFullPath(file)+".before-accounts-"+DateTime.Now.ToString("yyyyMMddHHmmssfff")+".bak";
   // The backup is taken before the upgrade transaction begins, so it holds the data exactly as it
   // was before any schema change.
   using(var backupCon=new SQLiteConnection("Data Source="+p)){backupCon.Open();con.BackupDatabase(backupCon,"main","main",-1,null,0);}

@@ -89,7 +89,7 @@ namespace billiard
                         g.FillEllipse(Brushes.Gold, 166, 62, 13, 13);
                     }
                     // The cue is a single diagonal line drawn last so it lies over the balls.
-                    using (var rail = new Pen(Color.FromArgb(223, 188, 127), 4)) g.DrawLine(rail, 31, 100, 204, 4);
+                    using (var cue = new Pen(Color.FromArgb(223, 188, 127), 4)) g.DrawLine(cue, 31, 100, 204, 4);
                     return;
                 }
                 // These two kinds draw the same controller and differ only in the label text.
