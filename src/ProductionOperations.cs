@@ -18,18 +18,18 @@ namespace billiard
             EnsureBase(connection);EnsureCafe(connection);TableCatalog.EnsureLayout(connection);ScheduledDiscounts.EnsureSchema(connection);ConsoleBilling.EnsureSchema(connection);CashMovements.EnsureSchema(connection);AdminRecovery.EnsureSchema(connection);}
         static void EnsureBase(string connection)
         {
-            using(var connection_=new SQLiteConnection(connection))
+            using(var con=new SQLiteConnection(connection))
             {
-                connection_.Open();
+                con.Open();
                 // Any user table means the base schema is already present, so the script runs only
                 // on an empty database.
-                using(var count=new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'",connection_))
+                using(var count=new SQLiteCommand("SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%'",con))
                     if(Convert.ToInt32(count.ExecuteScalar())>0)return;
-                using(var transaction=connection_.BeginTransaction())
+                using(var transaction=con.BeginTransaction())
                 {
                     using(var stream=Assembly.GetExecutingAssembly().GetManifestResourceStream("billiard.BaseSchema.sql"))
                     using(var reader=new StreamReader(stream))
-                    using(var create=new SQLiteCommand(reader.ReadToEnd(),connection_,transaction))
+                    using(var create=new SQLiteCommand(reader.ReadToEnd(),con,transaction))
                     {
                         // The whole embedded script commits as one transaction, so a failure
                         // leaves the database empty and the next start tries again.

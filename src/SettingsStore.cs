@@ -28,13 +28,13 @@ internal static class SettingsStore {
                     save.Parameters.AddWithValue("@name", row["table_name"]); save.Parameters.AddWithValue("@type", row["table_type"]); save.Parameters.AddWithValue("@price", price); save.Parameters.AddWithValue("@relay", row["relay_no"]); save.Parameters.AddWithValue("@id", row["id"]);
                     if (save.ExecuteNonQuery() != 1) throw new InvalidOperationException("یکی از میزها تغییر کرده است؛ تنظیمات را دوباره باز کنید.");
                 }
-                var values2 = new Dictionary<string,string> { {"minimum_minutes",minutes.ToString()},{"minimum_percent",percent.ToString()},{"minimum_charge_enabled",minimum?"1":"0"},{"relay_enabled",relay.ToString()},{"relay_port",port??""},{"wallpaper",wallpaper.ToString()} };
+                var settings = new Dictionary<string,string> { {"minimum_minutes",minutes.ToString()},{"minimum_percent",percent.ToString()},{"minimum_charge_enabled",minimum?"1":"0"},{"relay_enabled",relay.ToString()},{"relay_port",port??""},{"wallpaper",wallpaper.ToString()} };
                 if (tables.Columns.Contains("online_rate")) foreach (DataRow row in tables.Rows) {
                     decimal online, controller;
                     if (!Money.TryParse(Convert.ToString(row["online_rate"]),out online)||!Money.TryParse(Convert.ToString(row["controller_rate"]),out controller)||online>int.MaxValue||controller>int.MaxValue) throw new InvalidOperationException("تعرفه خدمات کنسول معتبر نیست.");
                     using (var save=new SQLiteCommand("UPDATE tables_data SET online_rate=@online,controller_rate=@controller WHERE id=@id",db,tx)){save.Parameters.AddWithValue("@online",online);save.Parameters.AddWithValue("@controller",controller);save.Parameters.AddWithValue("@id",row["id"]);save.ExecuteNonQuery();}
                 }
-                foreach (var value in values2) using (var save = new SQLiteCommand("INSERT INTO app_settings(setting_key,setting_value) VALUES(@key,@value) ON CONFLICT(setting_key) DO UPDATE SET setting_value=excluded.setting_value", db, tx)) { save.Parameters.AddWithValue("@key", value.Key); save.Parameters.AddWithValue("@value", value.Value ?? ""); save.ExecuteNonQuery(); }
+                foreach (var setting in settings) using (var save = new SQLiteCommand("INSERT INTO app_settings(setting_key,setting_value) VALUES(@key,@value) ON CONFLICT(setting_key) DO UPDATE SET setting_value=excluded.setting_value", db, tx)) { save.Parameters.AddWithValue("@key", setting.Key); save.Parameters.AddWithValue("@value", setting.Value ?? ""); save.ExecuteNonQuery(); }
                 tx.Commit();
             }
         }

@@ -98,14 +98,14 @@ namespace billiard
             body.Controls.Add(dgvParts, 0, 1);
             body.Controls.Add(dgvCafe, 0, 2);
             TableLayoutPanel totals = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4 };
-            Label[] values2 = { lblGameTotal, lblCafeTotal, lblDiscount, lblFinal };
-            string[] titles2 = { "بازی • ریال", "بوفه • ریال", "تخفیف • ریال", "جمع نهایی • ریال" };
+            Label[] totalValues = { lblGameTotal, lblCafeTotal, lblDiscount, lblFinal };
+            string[] totalTitles = { "بازی • ریال", "بوفه • ریال", "تخفیف • ریال", "جمع نهایی • ریال" };
             for (int i = 0; i < 4; i++)
             {
                 totals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
                 Panel p = new Panel { Dock = DockStyle.Fill, BackColor = i == 3 ? AccountUi.Green : Color.White, Margin = new Padding(4) };
-                Label title = new Label { Dock = DockStyle.Top, Height = 30, Text = titles2[i], TextAlign = ContentAlignment.MiddleCenter };
-                Label v = values2[i]; v.AutoSize = false; v.Dock = DockStyle.Fill; v.Font = new Font("Tahoma", 12, FontStyle.Bold); v.ForeColor = AccountUi.Navy; v.TextAlign = ContentAlignment.MiddleCenter;
+                Label title = new Label { Dock = DockStyle.Top, Height = 30, Text = totalTitles[i], TextAlign = ContentAlignment.MiddleCenter };
+                Label v = totalValues[i]; v.AutoSize = false; v.Dock = DockStyle.Fill; v.Font = new Font("Tahoma", 12, FontStyle.Bold); v.ForeColor = AccountUi.Navy; v.TextAlign = ContentAlignment.MiddleCenter;
                 p.Controls.Add(v); p.Controls.Add(title); totals.Controls.Add(p, i, 0);
             }
             body.Controls.Add(totals, 0, 3);
@@ -503,13 +503,13 @@ ORDER BY id", con);
                     "@code", code);
 
 
-                object obj =
+                object discount =
                     cmd.ExecuteScalar();
 
 
                 // ExecuteScalar gives null only when no customer has this code; a NULL discount
                 // column gives DBNull and would make Convert.ToInt32 throw.
-                if (obj == null)
+                if (discount == null)
                 {
                     MessageBox.Show(
                     "کد مشتری یافت نشد.");
@@ -519,7 +519,7 @@ ORDER BY id", con);
 
 
                 int percent =
-                    Convert.ToInt32(obj);
+                    Convert.ToInt32(discount);
 
 
                 if (percent <= 0)
