@@ -38,11 +38,11 @@ namespace billiard {
  /// <summary>
  /// Each session is clipped to [start, end], and an open session counts up to end. Rows left with
  /// no overlap are skipped. The hourly cost is online_rate + controller_rate × controllers.
- /// 36,000,000,000 ticks make one hour. Example: 60,000 online + 2 × 20,000 = 100,000 per hour; 90
+ /// Example: 60,000 online + 2 × 20,000 = 100,000 per hour; 90
  /// minutes gives 150,000. The total is rounded to a whole unit, with halves rounded away from
  /// zero.
  /// </summary>
- internal static decimal Quote(string connection,int game,DateTime start,DateTime end){var rows=CustomerAccounts.Query(connection,"SELECT * FROM console_sessions WHERE game_id=@id",new object[]{"@id",game});decimal total=0;foreach(DataRow r in rows.Rows){var s=DateTime.Parse(Convert.ToString(r["start_time"]),System.Globalization.CultureInfo.InvariantCulture);var e=r["end_time"]==DBNull.Value?end:DateTime.Parse(Convert.ToString(r["end_time"]),System.Globalization.CultureInfo.InvariantCulture);if(s<start)s=start;if(e>end)e=end;if(e<=s)continue;var perHour=Convert.ToDecimal(r["online_rate"])+Convert.ToDecimal(r["controller_rate"])*Convert.ToInt32(r["controllers"]);total+=perHour*(e-s).Ticks/36000000000M;}return Math.Round(total,MidpointRounding.AwayFromZero);}}
+ internal static decimal Quote(string connection,int game,DateTime start,DateTime end){var rows=CustomerAccounts.Query(connection,"SELECT * FROM console_sessions WHERE game_id=@id",new object[]{"@id",game});decimal total=0;foreach(DataRow r in rows.Rows){var s=DateTime.Parse(Convert.ToString(r["start_time"]),System.Globalization.CultureInfo.InvariantCulture);var e=r["end_time"]==DBNull.Value?end:DateTime.Parse(Convert.ToString(r["end_time"]),System.Globalization.CultureInfo.InvariantCulture);if(s<start)s=start;if(e>end)e=end;if(e<=s)continue;var perHour=Convert.ToDecimal(r["online_rate"])+Convert.ToDecimal(r["controller_rate"])*Convert.ToInt32(r["controllers"]);total+=perHour*(e-s).Ticks/TimeSpan.TicksPerHour;}return Math.Round(total,MidpointRounding.AwayFromZero);}}
  sealed class ConsoleOptionsForm:Form {
   internal ConsoleOptionsForm(string connection,int table){
    AccountUi.Form(this,"خدمات کنسول");Size=new Size(680,480);

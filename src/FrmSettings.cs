@@ -154,7 +154,7 @@ namespace billiard
         sealed class PriceCell : DataGridViewTextBoxCell
         {
             public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle, TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter)
-            { decimal v; return Money.TryParse(Convert.ToString(formattedValue), out v) ? (object)(long)v : base.ParseFormattedValue(formattedValue, cellStyle, formattedValueTypeConverter, valueTypeConverter); }
+            { decimal v; return Money.TryParse(Convert.ToString(formattedValue), out v) ? (long)v : base.ParseFormattedValue(formattedValue, cellStyle, formattedValueTypeConverter, valueTypeConverter); }
         }
 
         private void LoadPorts()

@@ -87,7 +87,7 @@ namespace billiard
             for (int i = 0; i < ordered.Length - 1; i++) { int p = intervals.Where(w => w.Item1 <= ordered[i] && w.Item2 >= ordered[i + 1]).Select(w => w.Item3).DefaultIfEmpty(0).Max(); weighted += (ordered[i + 1] - ordered[i]).Ticks * (decimal)p / 100; }
             // Rounds to whole units, with halves going away from zero, and never exceeds the
             // amount.
-            return Math.Min(amount, Math.Round(amount * weighted / (decimal)(end - start).Ticks, 0, MidpointRounding.AwayFromZero));
+            return Math.Min(amount, Math.Round(amount * weighted / (end - start).Ticks, 0, MidpointRounding.AwayFromZero));
         }
         /// <summary>
         /// Index i matches bit i of the mask, so the names start from Sunday.

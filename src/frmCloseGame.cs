@@ -1117,10 +1117,8 @@ ORDER BY id", con);
                 cmd.Parameters.AddWithValue(
                     "@id",
                     gameId);
-                string st =
-                    Convert.ToString(
+                return Convert.ToString(
                     cmd.ExecuteScalar());
-                return st;
             }
         }
 
@@ -1662,17 +1660,6 @@ VALUES
                 gameId);
 
             cmd3.ExecuteNonQuery();
-
-            SQLiteCommand chk =
-            new SQLiteCommand(
-            @"SELECT COUNT(*) FROM games WHERE id=@id", con, tr);
-
-            chk.Parameters.AddWithValue(
-            "@id", gameId);
-
-            int count = Convert.ToInt32(
-            chk.ExecuteScalar());
-
         }
 
 
