@@ -69,7 +69,7 @@ namespace billiard
             TableLayoutPanel info = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, BackColor = AccountUi.Navy };
             Label[] values = { lblTable, lblStart, lblEnd, lblMinutes };
             string[] titles = { "میز", "شروع", "پایان", "دقیقه" };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < values.Length; i++)
             {
                 info.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
                 Panel p = new Panel { Dock = DockStyle.Fill };
@@ -100,7 +100,7 @@ namespace billiard
             TableLayoutPanel totals = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4 };
             Label[] totalValues = { lblGameTotal, lblCafeTotal, lblDiscount, lblFinal };
             string[] totalTitles = { "بازی • ریال", "بوفه • ریال", "تخفیف • ریال", "جمع نهایی • ریال" };
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < totalValues.Length; i++)
             {
                 totals.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 25));
                 Panel p = new Panel { Dock = DockStyle.Fill, BackColor = i == 3 ? AccountUi.Green : Color.White, Margin = new Padding(4) };

@@ -42,7 +42,7 @@ FROM work_days wd LEFT JOIN all_payment_report p ON p.work_day_id=wd.id GROUP BY
   dgvHistory.DataSource=dt;dgvHistory.Columns["id"].Visible=false;string[] moneyCols={"نقدی بازی","وصول بدهی","وجه دریافتی","نسیه","بوفه فاکتورشده","بوفه مستقیم","واریز","برداشت","تغییر صندوق","مانده پایان روز"};foreach(string c in moneyCols)dgvHistory.Columns[c].DefaultCellStyle.Format="N0";
   // Rows are ordered by id descending, so row 0 is the latest day; with no rows the four day cards
   // show 0.
-  string[] cols={"وجه دریافتی","واریز","برداشت","تغییر صندوق"};for(int i=0;i<4;i++)AccountUi.SetCard(cards[i],dt.Rows.Count==0?0:Convert.ToDecimal(dt.Rows[0][cols[i]]),true);AccountUi.SetCard(cards[4],CashMovements.Balance(connString),true);
+  string[] cols={"وجه دریافتی","واریز","برداشت","تغییر صندوق"};for(int i=0;i<cols.Length;i++)AccountUi.SetCard(cards[i],dt.Rows.Count==0?0:Convert.ToDecimal(dt.Rows[0][cols[i]]),true);AccountUi.SetCard(cards[4],CashMovements.Balance(connString),true);
  }
  protected override void Dispose(bool disposing){if(disposing&&components!=null)components.Dispose();base.Dispose(disposing);}
  private static void SetupLabel(Label l,string name,int x,int width,int tab,string text,bool value)
